@@ -130,7 +130,7 @@ namespace MesureWifi
                     // the current series returns.
                     ct.ThrowIfCancellationRequested();
 
-                    var inet = Pinger.Series("1.1.1.1", 25, 150, ct, (k, _) => Step(2, k + "/25"));
+                    var inet = Pinger.Series(Api.Cfg.PingHost, 25, 150, ct, (k, _) => Step(2, k + "/25"));
                     data.Internet = PingStats.Of(inet);
                     Step(2, Pinger.Summary(inet), Theme.Good);
                     ct.ThrowIfCancellationRequested();

@@ -58,6 +58,7 @@ namespace MesureWifi
         const int OpCurrentConnection = 7;
         const int OpChannel = 8;
         const int OpRssi = 268435714;            // wlan_intf_opcode_rssi
+        public const int ERROR_ACCESS_DENIED = 5;
 
         /// <summary>
         /// H() takes no lock itself, so every caller must hold Sync. This also keeps the handle
