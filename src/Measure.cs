@@ -187,7 +187,7 @@ namespace MesureWifi
             if (rssi.HasValue)
                 Add("Wi-Fi", High(rssi.Value, SignalGood, SignalWarn), "Signal", rssi + " dBm", Radio.Quality(rssi.Value),
                     "Rapproche le PC de la box, ou ajoute un répéteur entre les deux.");
-            string band = d.Net?.Band ?? (d.Conn.Channel > 14 ? "5" : d.Conn.Channel > 0 ? "2.4" : "");
+            string band = d.Net?.Band ?? Radio.BandOf(Radio.FreqOf(d.Conn.Channel, ""));
             if (band == "2.4")
             {
                 bool five = d.Scan.Any(n => n.Ssid == d.Conn.Ssid && n.Ssid != "" && n.Band != "2.4");
