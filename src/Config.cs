@@ -22,7 +22,8 @@ namespace MesureWifi
             foreach (string line in File.ReadAllLines(FilePath))
             {
                 int eq = line.IndexOf('=');
-                string key = eq < 0 ? "" : line.Substring(0, eq).Trim(), value = line.Substring(eq + 1).Trim();
+                if (eq < 0) continue;
+                string key = line.Substring(0, eq).Trim(), value = line.Substring(eq + 1).Trim();
                 if (key == "SpeedServer") c.SpeedServer = value;
                 else if (key == "PingHost") c.PingHost = value;
             }
