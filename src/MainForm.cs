@@ -177,7 +177,7 @@ namespace MesureWifi
             var about = new FlatBtn("⚙") { BackColor = Theme.Header, ForeColor = Theme.HeaderInk };
             about.FlatAppearance.BorderColor = Color.FromArgb(52, 70, 88);
             about.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, 46, 61);
-            about.Click += (s, e) => new SettingsForm().ShowDialog(this);
+            about.Click += (s, e) => { using (var f = new SettingsForm()) f.ShowDialog(this); };
 
             actions.Controls.AddRange(new Control[] { lblScan, scan, test, about });
             bar.Controls.Add(title);
