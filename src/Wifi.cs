@@ -61,8 +61,8 @@ namespace MesureWifi
         public const int ERROR_ACCESS_DENIED = 5;
 
         /// <summary>
-        /// H() takes no lock itself, so every caller must hold Sync. This also keeps the handle
-        /// from being opened twice.
+        /// Handle() takes no lock itself, so every caller must hold Sync. This also keeps the
+        /// handle from being opened twice.
         /// </summary>
         static readonly object Sync = new object();   // un seul appel natif à la fois
         static IntPtr handle = IntPtr.Zero;
@@ -89,7 +89,7 @@ namespace MesureWifi
         /// The handle is opened lazily with client version 2 and never closed here. A failed open
         /// leaves it zero, so the next call retries.
         /// </summary>
-        static IntPtr H()
+        static IntPtr Handle()
         {
             if (handle == IntPtr.Zero)
             {
@@ -122,7 +122,7 @@ namespace MesureWifi
         {
             lock (Sync)
             {
-                int rc = WlanEnumInterfaces(H(), IntPtr.Zero, out var p);
+                int rc = WlanEnumInterfaces(Handle(), IntPtr.Zero, out var p);
                 if (rc != 0) throw new WlanException(rc, "Liste des cartes Wi-Fi impossible");
                 var list = new List<WlanInterface>();
                 try
@@ -162,7 +162,7 @@ namespace MesureWifi
         static bool QueryInt(Guid g, int opcode, out int value)
         {
             value = 0;
-            int rc = WlanQueryInterface(H(), ref g, opcode, IntPtr.Zero, out _, out var data, out _);
+            int rc = WlanQueryInterface(Handle(), ref g, opcode, IntPtr.Zero, out _, out var data, out _);
             if (rc != 0) return false;
             try { value = Marshal.ReadInt32(data); }
             finally { WlanFreeMemory(data); }
@@ -177,7 +177,7 @@ namespace MesureWifi
                 // Offsets follow WLAN_CONNECTION_ATTRIBUTES: the state is at 0, a 256-character
                 // profile name starts at 8, and association data (SSID, BSSID at 560, PHY,
                 // quality, rates) starts at 520.
-                rc = WlanQueryInterface(H(), ref g, OpCurrentConnection, IntPtr.Zero, out _, out var data, out _);
+                rc = WlanQueryInterface(Handle(), ref g, OpCurrentConnection, IntPtr.Zero, out _, out var data, out _);
                 if (rc != 0) return null;
                 var c = new Connection();
                 try
@@ -207,7 +207,7 @@ namespace MesureWifi
         {
             // The result code is ignored. The scan completes asynchronously, and its results
             // appear in a later Networks call.
-            lock (Sync) WlanScan(H(), ref g, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            lock (Sync) WlanScan(Handle(), ref g, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
         }
 
         /// <summary>Réseaux détectés par cette carte (depuis le dernier balayage Windows).</summary>
@@ -215,7 +215,7 @@ namespace MesureWifi
         {
             lock (Sync)
             {
-                int rc = WlanGetNetworkBssList(H(), ref g, IntPtr.Zero, 3, false, IntPtr.Zero, out var p);
+                int rc = WlanGetNetworkBssList(Handle(), ref g, IntPtr.Zero, 3, false, IntPtr.Zero, out var p);
                 if (rc != 0) throw new WlanException(rc, "Liste des réseaux Wi-Fi impossible");
                 var list = new List<BssEntry>();
                 try
