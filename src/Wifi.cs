@@ -49,7 +49,7 @@ namespace MesureWifi
         /// <summary>
         /// Code 5 is read as location access being refused, which the settings dialog explains.
         /// </summary>
-        public bool LocationDenied { get { return Code == 5; } }   // accès refusé
+        public bool LocationDenied { get { return Code == Wlan.ERROR_ACCESS_DENIED; } }   // accès refusé
     }
 
     /// <summary>Interrogation de la carte Wi-Fi via wlanapi.dll.</summary>
