@@ -267,21 +267,21 @@ namespace MesureWifi
                     ShowNoConnection("Aucune carte Wi-Fi", "Ce PC n'a pas de carte Wi-Fi active.");
                     return;
                 }
-                conn = Wlan.Current(iface.Id, out int dot);
+                conn = Wlan.Current(iface.Id, out int rc);
                 // The banner is raised from the live read as well as from scans, so the user
                 // learns about the location setting even before the first scan ends.
-                if (dot == Wlan.ERROR_ACCESS_DENIED) LocationDenied();
+                if (rc == Wlan.ERROR_ACCESS_DENIED) LocationDenied();
                 if (conn == null)
                 {
                     // Après un allumage, l'interface active peut avoir changé : on la relit.
                     iface = Wlan.MainInterface();
-                    ShowNoConnection(dot == Wlan.ERROR_ACCESS_DENIED ? "Accès au Wi-Fi refusé par Windows" : "Pas connecté au Wi-Fi",
-                                     dot == Wlan.ERROR_ACCESS_DENIED ? "Active la localisation (bandeau jaune)." : "Les réseaux autour restent visibles en dessous.");
+                    ShowNoConnection(rc == Wlan.ERROR_ACCESS_DENIED ? "Accès au Wi-Fi refusé par Windows" : "Pas connecté au Wi-Fi",
+                                     rc == Wlan.ERROR_ACCESS_DENIED ? "Active la localisation (bandeau jaune)." : "Les réseaux autour restent visibles en dessous.");
                     return;
                 }
                 // The banner hides only after a successful read returns code 0, so it does not
                 // flicker off on a transient error.
-                if (locationDenied && dot == 0) { locationDenied = false; banner.Visible = false; }
+                if (locationDenied && rc == 0) { locationDenied = false; banner.Visible = false; }
                 // Client addresses are fetched again while the IP is still empty, as happens right
                 // after joining a network before an address is assigned.
                 if (client == null || client.Ip == "") client = ClientInfo.For(iface);
