@@ -543,8 +543,8 @@ namespace MesureWifi
             list.EndUpdate();
             if (list.Items.Count > 0) { try { list.TopItem = list.Items[Math.Min(top, list.Items.Count - 1)]; } catch { } }
 
-            int all = networks.Count, shown2 = list.Items.Count;
-            lblCount.Text = shown2 == all ? "Réseaux autour (" + all + ")" : string.Format("Réseaux autour ({0} sur {1})", shown2, all);
+            int all = networks.Count, visible = list.Items.Count;
+            lblCount.Text = visible == all ? "Réseaux autour (" + all + ")" : string.Format("Réseaux autour ({0} sur {1})", visible, all);
             // Until the user picks a network, the detail panel follows the connected access point.
             if (selected == "" && conn != null) { selected = conn.Bssid; ShowDetail(); }
         }
