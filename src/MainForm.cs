@@ -174,12 +174,12 @@ namespace MesureWifi
             var test = new FlatBtn("Tester ma connexion", accent: true) { Margin = new Padding(0, 0, 8, 0) };
             test.Click += (s, e) => RunTest();
 
-            var about = new FlatBtn("⚙") { BackColor = Theme.Header, ForeColor = Theme.HeaderInk };
-            about.FlatAppearance.BorderColor = Color.FromArgb(52, 70, 88);
-            about.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, 46, 61);
-            about.Click += (s, e) => { using (var f = new SettingsForm()) f.ShowDialog(this); };
+            var settings = new FlatBtn("⚙") { BackColor = Theme.Header, ForeColor = Theme.HeaderInk };
+            settings.FlatAppearance.BorderColor = Color.FromArgb(52, 70, 88);
+            settings.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, 46, 61);
+            settings.Click += (s, e) => { using (var f = new SettingsForm()) f.ShowDialog(this); };
 
-            actions.Controls.AddRange(new Control[] { lblScan, scan, test, about });
+            actions.Controls.AddRange(new Control[] { lblScan, scan, test, settings });
             bar.Controls.Add(title);
             bar.Controls.Add(actions);
             return bar;
