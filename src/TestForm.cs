@@ -110,10 +110,9 @@ namespace MesureWifi
                 d = await Task.Run(() =>
                 {
                     var data = new TestData { Net = net, Scan = scan };
-                    int rc;
                     // Losing the association is turned into an exception so its message reaches
                     // the warning box.
-                    data.Conn = Wlan.Current(iface.Id, out rc) ?? throw new Exception("Le PC n'est plus connecté au Wi-Fi.");
+                    data.Conn = Wlan.Current(iface.Id, out _) ?? throw new Exception("Le PC n'est plus connecté au Wi-Fi.");
                     data.Client = ClientInfo.For(iface);
                     Step(0, data.Conn.Ssid + " · " + (data.Conn.Rssi.HasValue ? data.Conn.Rssi + " dBm" : "?"), Theme.Good);
 
